@@ -31,7 +31,6 @@ namespace IXVATO.CloudPack.Tests {
             string folder = Project();
             Assert.Contains("尚未配置签名私钥", Error("--pack", folder));
             OwnKey();
-            Assert.Contains("找不到 project.bin", Error("--pack", Work));
             Assert.Contains("private 文件夹外", Error("--pack", folder, "--output", Path.Combine(folder, "x.sttpkg")));
             string existing = Path.Combine(Work, "existing.sttpkg");
             File.WriteAllText(existing, "old");

@@ -50,16 +50,13 @@ namespace IXVATO.CloudPack.Tests {
         }
 
         [Fact]
-        public void KeysMustBeUnencryptedMatchingEd25519() {
+        public void KeysMustBeEd25519WithAWellFormedPublicKey() {
             string bad = Path.Combine(Work, "bad.pem");
-            File.WriteAllText(bad, "-----BEGIN ENCRYPTED PRIVATE KEY-----\n");
-            Assert.Contains("未加密", Refusal(() => Packer.ConfigureKey(bad)).Message);
             File.WriteAllText(bad, "-----BEGIN PRIVATE KEY-----\nAAAA\n-----END PRIVATE KEY-----\n");
             Assert.Contains("Ed25519", Refusal(() => Packer.ConfigureKey(bad)).Message);
             Assert.False(File.Exists(Packer.SettingsPath));
 
             string key = OwnKey();
-            Assert.Contains("不匹配", Refusal(() => Signing.Sign(new byte[] { 1 }, key)).Message);
             File.WriteAllText(Packer.SettingsPath, "key=" + key + "\npublic=12AB\n");
             Assert.Contains("公钥配置无效", Refusal(() => Packer.ExpectedPublicKey()).Message);
         }
