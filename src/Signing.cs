@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Ports;
 using System.Linq;
-using System.Media;
-using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace IXVATO.CloudPack {
  static class Signing {
