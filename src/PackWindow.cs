@@ -149,8 +149,8 @@ namespace IXVATO.CloudPack {
                 // load or mismatch error drops into the catch below rather than surfacing at pack
                 // time.
                 Signing.Sign(new byte[] { 83, 84, 84 }, Packer.KeyPath(), expected);
-                // The fixed value only chooses between the two ready messages.
-                configState.Text = expected == "6961C2B07B68CF443823167A8D9AF57106A7C907E34EF04EE3316E399184D21E" ? "签名配置已就绪 · 自动检查容量 · 不压缩" : "自有密钥已配置 · 屏需先配套该公钥";
+                // The built-in public key only chooses between the two ready messages.
+                configState.Text = expected == Signing.DefaultPublicKey ? "签名配置已就绪 · 自动检查容量 · 不压缩" : "自有密钥已配置 · 屏需先配套该公钥";
                 generateKey.Text = "密钥已配置";
                 generateKey.Enabled = false;
             } catch {

@@ -11,7 +11,7 @@ namespace IXVATO.CloudPack
 {
     static class Packer
     {
-        const string DefaultPublicKey = "6961C2B07B68CF443823167A8D9AF57106A7C907E34EF04EE3316E399184D21E";
+        const string DefaultPublicKey = Signing.DefaultPublicKey;
         public static string SettingsPath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pack-settings.ini"); } }
         public static string KeyPath()
         {
