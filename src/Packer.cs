@@ -37,7 +37,7 @@ namespace IXVATO.CloudPack
         public static void ConfigureKey(string path)
         {
             path = Path.GetFullPath(path);
-            string public_key = Signing.ReadPublicKey(path);
+            string publicKey = Signing.ReadPublicKey(path);
             // Settings are written to a temporary file in the same folder, flushed to disk, then
             // swapped in, so a failed write leaves the old file intact.
             string temp = SettingsPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -45,7 +45,7 @@ namespace IXVATO.CloudPack
             {
                 using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    byte[] bytes = new UTF8Encoding(false).GetBytes("key=" + path + Environment.NewLine + "public=" + public_key + Environment.NewLine);
+                    byte[] bytes = new UTF8Encoding(false).GetBytes("key=" + path + Environment.NewLine + "public=" + publicKey + Environment.NewLine);
                     fs.Write(bytes, 0, bytes.Length);
                     fs.Flush(true);
                 }
@@ -141,7 +141,7 @@ namespace IXVATO.CloudPack
             // The set lookup ignores case, but the exact name "project.bin" is also required.
             // "Project.bin" passes File.Exists on Windows and fails here.
             if (!names.Contains("project.bin") || !files.Any(f => f.Name == "project.bin")) throw new InvalidOperationException("project.bin 文件名大小写不正确。");
-            const uint newIndexFlags = 2u;
+            const uint indexFlags = 2u;
             // Each index entry takes 42 bytes plus the name: a 2-byte name length, an 8-byte size
             // and a 32-byte SHA-256. A file named "a.png" adds 47 bytes.
             int indexLength = checked(152 + files.Sum(f => checked(42 + f.Name.Length)));
@@ -156,7 +156,7 @@ namespace IXVATO.CloudPack
             if (output == null)
             {
                 string parent = Directory.GetParent(folder).FullName;
-                output = Path.Combine(parent, "Project_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".sttpkg");
+                output = Path.Combine(parent, "Project_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".sttpkg");
                 if (File.Exists(output)) output = Path.Combine(parent, "Project_" + version + "_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".sttpkg");
             }
             output = Path.GetFullPath(output);
@@ -191,12 +191,12 @@ namespace IXVATO.CloudPack
                 }
                 sha.TransformFinalBlock(new byte[0], 0, 0);
                 w.Write(Encoding.ASCII.GetBytes("STTPRJ3\0"));
-                w.Write((UInt32)indexLength); w.Write((UInt16)1); w.Write((UInt16)3); w.Write(0x53545401u); w.Write(1u); w.Write(1u); w.Write((UInt32)files.Count); w.Write(total); w.Write(version); w.Write(newIndexFlags); w.Write(0u); w.Write(sha.Hash);
+                w.Write((UInt32)indexLength); w.Write((UInt16)1); w.Write((UInt16)3); w.Write(0x53545401u); w.Write(1u); w.Write(1u); w.Write((UInt32)files.Count); w.Write(total); w.Write(version); w.Write(indexFlags); w.Write(0u); w.Write(sha.Hash);
                 foreach (var file in files) { w.Write((UInt16)file.Name.Length); w.Write((UInt64)file.Data.Length); w.Write(Hash(file.Data)); w.Write(Encoding.ASCII.GetBytes(file.Name)); }
                 w.Flush(); byte[] head = body.ToArray();
                 // An explicit key is checked against the built-in public key. Without one, the
                 // configured key and its configured public key are used.
-                byte[] cms = Signing.Sign(head, key ?? KeyPath(), key == null ? ExpectedPublicKey() : DefaultPublicKey);
+                byte[] signature = Signing.Sign(head, key ?? KeyPath(), key == null ? ExpectedPublicKey() : DefaultPublicKey);
                 // The temporary file sits beside the output so the final move is a rename on one
                 // volume. The finally block removes it if the move never happened.
                 string temp = Path.Combine(Path.GetDirectoryName(output), ".ixvato-pack-" + Guid.NewGuid().ToString("N") + ".tmp");
@@ -204,7 +204,7 @@ namespace IXVATO.CloudPack
                 {
                     using (var outFs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
-                        outFs.Write(head, 0, head.Length); outFs.Write(cms, 0, cms.Length);
+                        outFs.Write(head, 0, head.Length); outFs.Write(signature, 0, signature.Length);
                         foreach (var file in files) outFs.Write(file.Data, 0, file.Data.Length);
                         outFs.Flush(true);
                     }
